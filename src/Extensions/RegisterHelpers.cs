@@ -36,9 +36,8 @@ namespace DorsaTo.Extensions
         {
             if (bit < 0 || bit > 31)
                 throw new ArgumentOutOfRangeException(nameof(bit));
-            // The mask is built as an int, so bit 31 gives a negative mask; the comparison still
-            // holds because both sides promote to the same value.
-            return (b & (1 << bit)) == 1 << bit;
+            // The mask is built as a uint, so bit 31 is not sign-extended when the sides are compared.
+            return (b & (1u << bit)) == 1u << bit;
         }
 
         public static uint SetBit(this uint b, int bit, bool value)

@@ -158,7 +158,7 @@ namespace DorsaTo.Model
                 command = command.TrimEnd(' ');
                 if(command.Contains(";"))
                 {
-                    command = command.Substring(0, command.IndexOf(";"));
+                    command = command.Substring(0, command.IndexOf(";")).TrimEnd(' ');
                 }
                 if(command.Contains("//"))
                 {
@@ -359,7 +359,7 @@ namespace DorsaTo.Model
                 {
                     // In SPI mode a packet must not cross a 256-byte page. Example: at addr 0xF0
                     // the packet is cut to 256-0xF0+4 = 20 bytes, 16 of them data.
-                    if (addr >> 8 != (addr + nbytes) >> 8)
+                    if (addr >> 8 != (addr + nbytes - overhead - 1) >> 8)
                     {
                         nbytes = Convert.ToByte(256 - (addr & 0xff) + 4);
                     }
@@ -743,6 +743,7 @@ namespace DorsaTo.Model
 
                 /* write to memory */
                 byte header = data[0];
+                data[0] = 0xFF;
                 if (!WriteToMemory(data, SPI))
                 {
                     PrintDebugMsg("ERROR - Could not write to memory.");
