@@ -11,7 +11,6 @@ namespace DorsaTo
     /// </summary>
     public class Program
     {
-        [STAThread]
         public static async Task Main(string[] args)
         {
             I2CRegisterModel model = new I2CRegisterModel();
