@@ -13,9 +13,11 @@ namespace DorsaTo.Extensions
             // Bit is the lowest bit of the field; bit plus length must fit in 32.
             if (bit < 0 || bit > 31 || bit + length > 32)
                 throw new ArgumentOutOfRangeException(nameof(bit));
+            // Value must fit in length bits, so it cannot overwrite bits outside the field.
+            if (value > (uint.MaxValue >> (32 - length)))
+                throw new ArgumentOutOfRangeException(nameof(value));
             // The field mask is length ones shifted to bit; e.g. bit 4, length 3 clears 0x70
-            // before OR-ing value. Value is not masked here, so its bits above length spill into
-            // neighbouring bits.
+            // before OR-ing value.
             return (value << bit) | (b & ~((uint.MaxValue >> (32 - length)) << (bit)));
         }
 
@@ -62,7 +64,7 @@ namespace DorsaTo.Extensions
 
         public static ushort GetBits(this ushort b, int bit, int length)
         {
-            if (bit < 0 || bit > 16 || bit + length > 16)
+            if (bit < 0 || bit > 15 || bit + length > 16)
                 throw new ArgumentOutOfRangeException(nameof(bit));
 
             return (ushort)(b >> bit & (ushort.MaxValue >> (16 - length)));
@@ -70,14 +72,14 @@ namespace DorsaTo.Extensions
 
         public static bool GetBit(this ushort b, int bit)
         {
-            if (bit < 0 || bit > 16)
+            if (bit < 0 || bit > 15)
                 throw new ArgumentOutOfRangeException(nameof(bit));
             return (b & (1 << bit)) == 1 << bit;
         }
 
         public static ushort SetBit(this ushort b, int bit, bool value)
         {
-            if (bit < 0 || bit > 16)
+            if (bit < 0 || bit > 15)
                 throw new ArgumentOutOfRangeException(nameof(bit));
             if (!value)
                 return (ushort)(b & ~(ushort)(1 << bit));

@@ -239,12 +239,12 @@ namespace DorsaTo.Model
                     throw new Exception("Unkown Command " + words[0]);
                 }
 
-                // Restores the address only on success; after an exception the address from a
-                // four-word command stays in effect.
                 DeviceAddress = Convert.ToByte(origAddress);
             }
             catch (Exception ex)
             {
+                // A failed four-word command must not leave its device address in effect.
+                DeviceAddress = Convert.ToByte(origAddress);
                 result = false;
                 PrintDebugMsg("ERROR - Command Failed: " + command + ". Exception: " + ex.Message);
             }
@@ -497,6 +497,10 @@ namespace DorsaTo.Model
                             PrintDebugMsg("ERROR - Invalid firmware. \n");
                             fileName = InvalidFirmware();
                         }
+                        else
+                        {
+                            fileName = GetFirmwareFile("ES9260_" + read[0] + ".");
+                        }
                     }
 
                     // A chip that fails the 0x9B write test in ChipVersion is never flashed.
@@ -529,7 +533,8 @@ namespace DorsaTo.Model
                         {
                             fileName = GetFirmwareFile("ES9260_3.");
                         }
-                        else
+                        // A blank board ("255.") already has its image from the branch above.
+                        else if (readBack[0] != 0xFF)
                         {
                             fileName = InvalidFirmware();
                         }

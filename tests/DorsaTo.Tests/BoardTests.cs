@@ -146,6 +146,7 @@ namespace DorsaTo.Tests
 
             Assert.True(model.CustomI2CCommad("w 0x10 0x5A"));
             Assert.True(model.CustomI2CCommad("w 0x20 0x10 0xA5"));
+            Assert.False(model.CustomI2CCommad("w 0x20 0x10 0xZZ"));
             byte bridge = 0, device = 0;
             Assert.True(model.ReadRegister(0x10, ref bridge));
             Assert.Equal(0x5A, bridge);
