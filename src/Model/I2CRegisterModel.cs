@@ -132,7 +132,7 @@ namespace DorsaTo.Model
                 FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(assembly.Location);
                 // FileVersion is passed as a format string with no arguments, so braces in it
                 // would make string.Format throw.
-                return string.Format(fileVersionInfo.FileVersion ?? "", Array.Empty<object>());
+                return string.Format(fileVersionInfo.FileVersion ?? "");
             }
         }
         #region I2C Functions
@@ -145,7 +145,7 @@ namespace DorsaTo.Model
         public bool CustomI2CCommad(string command, bool checkWrite = true)
         {
             bool result = true;
-            int origAddress = DeviceAddress;
+            byte origAddress = DeviceAddress;
             try
             {
                 if (!UsbDevice.Connected)
@@ -171,7 +171,7 @@ namespace DorsaTo.Model
                 // to parse as a normal write.
                 if (test.Length == 4)
                 {
-                    DeviceAddress = Convert.ToByte(LogicCoreModel.FromHex(test[1]));
+                    DeviceAddress = LogicCoreModel.FromHex(test[1]);
                     command = command.Remove(command.IndexOf(' ',0), test[1].Length +1);
                 }
                 
@@ -182,7 +182,7 @@ namespace DorsaTo.Model
                 {
                     throw new Exception("Unkown Command " + command);
                 }
-                if (words[0].ToString().ToLower() == "w")
+                if (words[0].ToLower() == "w")
                 {
                     byte addr;
                     byte data = 0x00;
@@ -211,17 +211,17 @@ namespace DorsaTo.Model
                         PrintDebugMsg("I2C Read -  DevAddr: 0x" + DeviceAddress.ToString("X") + " Addr: 0x" + addr.ToString("X") + "(" + addr.ToString() + ") Data: 0x" + data.ToString("X"));
                     }
                 }
-                else if (words[0].ToString().ToLower() == "delay")
+                else if (words[0].ToLower() == "delay")
                 {
-                    if (words[1].ToString().Contains("us"))
+                    if (words[1].Contains("us"))
                     {
                         // Microseconds are divided down to whole milliseconds, so "delay 500us"
                         // sleeps 0 ms and "delay 1500us" sleeps 1 ms.
-                        System.Threading.Thread.Sleep(Convert.ToInt32(words[1].ToString().Replace("us","")) / 1000);
+                        System.Threading.Thread.Sleep(Convert.ToInt32(words[1].Replace("us","")) / 1000);
                     }
-                    else if (words[1].ToString().Contains("ms"))
+                    else if (words[1].Contains("ms"))
                     {
-                        System.Threading.Thread.Sleep(Convert.ToInt32(words[1].ToString().Replace("ms", "")));
+                        System.Threading.Thread.Sleep(Convert.ToInt32(words[1].Replace("ms", "")));
                     }
                     else
                     {
@@ -239,12 +239,12 @@ namespace DorsaTo.Model
                     throw new Exception("Unkown Command " + words[0]);
                 }
 
-                DeviceAddress = Convert.ToByte(origAddress);
+                DeviceAddress = origAddress;
             }
             catch (Exception ex)
             {
                 // A failed four-word command must not leave its device address in effect.
-                DeviceAddress = Convert.ToByte(origAddress);
+                DeviceAddress = origAddress;
                 result = false;
                 PrintDebugMsg("ERROR - Command Failed: " + command + ". Exception: " + ex.Message);
             }
@@ -852,7 +852,7 @@ namespace DorsaTo.Model
 
             block[0] = 0x1D;
             block[1] = 0x80;
-            block[2] = (byte)address;
+            block[2] = address;
             block[3] = 0x01;
             if (!SendControlData(block))
                 return false;
@@ -869,7 +869,7 @@ namespace DorsaTo.Model
             byte[] block = new byte[5];
             block[0] = 0x1F;
             block[1] = 0x80;
-            block[2] = (byte)address;
+            block[2] = address;
             block[3] = 0x01;
             block[4] = data;
             return SendControlData(block);
@@ -890,7 +890,7 @@ namespace DorsaTo.Model
 
             readback[0] = 0x04;
             readback[1] = DeviceAddress.SetBit(0, true);
-            readback[2] = (byte)address;
+            readback[2] = address;
             if (!SendControlData(readback))
                 return false;
 
@@ -913,7 +913,7 @@ namespace DorsaTo.Model
             byte[] block = new byte[5];
             block[0] = 0x04;
             block[1] = DeviceAddress;
-            block[2] = (byte)address;
+            block[2] = address;
             block[3] = data;
             return SendControlData(block);
         }
@@ -932,7 +932,7 @@ namespace DorsaTo.Model
 
             readback[0] = 0x04;
             readback[1] = devAddress.SetBit(0, true);
-            readback[2] = (byte)address;
+            readback[2] = address;
             if (!SendControlData(readback))
                 return false;
 
@@ -951,7 +951,7 @@ namespace DorsaTo.Model
             byte[] block = new byte[5];
             block[0] = 0x04;
             block[1] = devAddress;
-            block[2] = (byte)address;
+            block[2] = address;
             block[3] = data;
             return SendControlData(block);
         }
