@@ -877,7 +877,6 @@ namespace DorsaTo.Model
 
         /// <summary>
         /// Bus device read: the address goes out with bit 0 set and the value comes back in byte 3.
-        /// The names look swapped: readback is the request and block is the reply.
         /// </summary>
         public bool ReadRegister_DUT(byte address, ref byte data)
         {
@@ -888,15 +887,15 @@ namespace DorsaTo.Model
             byte[] block = new byte[4];
             byte[] readback = new byte[4];
 
-            readback[0] = 0x04;
-            readback[1] = DeviceAddress.SetBit(0, true);
-            readback[2] = address;
-            if (!SendControlData(readback))
+            block[0] = 0x04;
+            block[1] = DeviceAddress.SetBit(0, true);
+            block[2] = address;
+            if (!SendControlData(block))
                 return false;
 
-            if (!ReceiveControlData(ref block))
+            if (!ReceiveControlData(ref readback))
                 return false;
-            data = block[3];
+            data = readback[3];
             return true;
         }
 
@@ -930,15 +929,15 @@ namespace DorsaTo.Model
             byte[] block = new byte[4];
             byte[] readback = new byte[4];
 
-            readback[0] = 0x04;
-            readback[1] = devAddress.SetBit(0, true);
-            readback[2] = address;
-            if (!SendControlData(readback))
+            block[0] = 0x04;
+            block[1] = devAddress.SetBit(0, true);
+            block[2] = address;
+            if (!SendControlData(block))
                 return false;
 
-            if (!ReceiveControlData(ref block))
+            if (!ReceiveControlData(ref readback))
                 return false;
-            data = block[3];
+            data = readback[3];
             return true;
         }
 
