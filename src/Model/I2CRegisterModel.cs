@@ -361,7 +361,7 @@ namespace DorsaTo.Model
                     // the packet is cut to 256-0xF0+4 = 20 bytes, 16 of them data.
                     if (addr >> 8 != (addr + nbytes - overhead - 1) >> 8)
                     {
-                        nbytes = Convert.ToByte(256 - (addr & 0xff) + 4);
+                        nbytes = Convert.ToByte(256 - (addr & 0xff) + overhead);
                     }
                 }
                 byte[] block = new byte[nbytes];
@@ -371,7 +371,7 @@ namespace DorsaTo.Model
                 block[3] = (byte)(nbytes - overhead);
                 for (int j = 0; j < nbytes - overhead; j++)
                 {
-                    block[4 + j] = data[index++];
+                    block[overhead + j] = data[index++];
                 }
 
                 if (!SendControlData(block))
