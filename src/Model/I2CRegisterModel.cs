@@ -671,8 +671,7 @@ namespace DorsaTo.Model
                 bool SPI = false;
                 string updatedVersion = "";
 
-                string previousVersion = "";
-                previousVersion = Revision() + Build();
+                string previousVersion = Revision() + Build();
                 PrintDebugMsg("Current Version: " + previousVersion);
 
                 if (fileName == "")
@@ -1127,7 +1126,6 @@ namespace DorsaTo.Model
 
         private string Build()
         {
-            string build = "";
             byte[] data = new byte[2];
             ReadRegisterEEPROM(0xA, 2, ref data);
             uint dataBuild = 0x00000000;
@@ -1135,8 +1133,7 @@ namespace DorsaTo.Model
             {
                 dataBuild |= (uint)data[i] << (8 * i);
             }
-            build = "." + dataBuild.ToString();
-            return build;
+            return "." + dataBuild.ToString();
         }
 
         /// <summary>
